@@ -20,6 +20,7 @@ namespace CommonCorePlugin
         public override IEnumerable<SettingStore> SettingStores => Enumerable.Empty<SettingStore>();
 
         public IApplicationWrapper App { get; }
+        public IPAddress WakeOnLanAddress { get; set; } = IPAddress.Broadcast;
         private IHasWriteableConsole Console { get; }
         private IHasSimpleUserList UserList { get; }
 
@@ -239,7 +240,7 @@ namespace CommonCorePlugin
             try
             {
                 UdpClient client = new UdpClient();
-                client.Connect(IPAddress.Broadcast, 9);
+                client.Connect(WakeOnLanAddress, 9);
 
                 byte[] packet = new byte[17 * 6];
 

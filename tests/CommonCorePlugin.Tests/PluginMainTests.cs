@@ -3,6 +3,9 @@ using ModuleShared;
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -115,9 +118,17 @@ namespace CommonCorePlugin.Tests
         }
 
         [Fact]
-        public void SendWakeOnLanRejectsAnInvalidMacAddress()
+        public void SendWakeOnLanRejectsAnInvalidMacAndSendsTheMagicPacket()
         {
             Assert.Equal("Invalid MAC address specified", Plugin.SendWakeOnLan("01-23-45-67-89").Reason);
+            using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9));
+            listener.Client.ReceiveTimeout = 5000;
+            Plugin.WakeOnLanAddress = IPAddress.Loopback;
+            Assert.True(Plugin.SendWakeOnLan("01-23-45-67-89-AB").Status);
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            var mac = new byte[] { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB };
+            var expected = Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(mac, 16).SelectMany(b => b));
+            Assert.Equal(expected, listener.Receive(ref from));
         }
     }
 }
