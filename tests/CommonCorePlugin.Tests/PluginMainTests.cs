@@ -71,9 +71,10 @@ namespace CommonCorePlugin.Tests
             App.Start();
             App.Join("alice");
             App.Join("bob");
+            Take();
             await Plugin.ScheduleEmptyUpdate();
             App.Leave("alice");
-            Assert.Equal("leave alice|", Take().Split("join bob|")[1]);
+            Assert.Equal("leave alice|", Take());
             App.Leave("bob");
             Assert.Equal("leave bob|" + Update + "state Starting|state Ready|", Take());
             App.Join("alice");
