@@ -101,6 +101,9 @@ namespace CommonCorePlugin
         [ScheduleableTask("Schedule an update and restart once the last user leaves, or immediately if empty.")]
         public async Task ScheduleEmptyUpdate()
         {
+            if (this.UserList == null)
+                return;
+
             if (this.UserList.Users.Any())
             {
                 this.PendingUpdate = true;

@@ -83,6 +83,18 @@ namespace CommonCorePlugin.Tests
             Take();
             App.Leave("alice");
             Assert.Equal("leave alice|", Take());
+            await new PluginMain(new ServerWithoutUsers(), null).ScheduleEmptyUpdate();
+        }
+
+        private class ServerWithoutUsers : IApplicationWrapper
+        {
+            public ApplicationState State => ApplicationState.Ready;
+            public event EventHandler<ApplicationStateChangeEventArgs> StateChanged { add { } remove { } }
+            public void Start() => throw new NotSupportedException();
+            public void Stop() => throw new NotSupportedException();
+            public void Restart() => throw new NotSupportedException();
+            public RunningTask Update() => throw new NotSupportedException();
+            public Task WaitForStateAsync(params ApplicationState[] States) => throw new NotSupportedException();
         }
 
         [Theory]
